@@ -170,6 +170,8 @@ namespace Nfe
                     if (!ds.Tables["ISSQNtot"].Columns.Contains("vServ")) ds.Tables["ISSQNtot"].Columns.Add("vServ");
                     if (!ds.Tables["ISSQNtot"].Columns.Contains("vBC")) ds.Tables["ISSQNtot"].Columns.Add("vBC");
                     if (!ds.Tables["ISSQNtot"].Columns.Contains("vISS")) ds.Tables["ISSQNtot"].Columns.Add("vISS");
+                    if (!ds.Tables["ISSQNtot"].Columns.Contains("vPIS")) ds.Tables["ISSQNtot"].Columns.Add("vPIS");
+                    if (!ds.Tables["ISSQNtot"].Columns.Contains("vCOFINS")) ds.Tables["ISSQNtot"].Columns.Add("vCOFINS");
                 }
 
                 string chave = "";
@@ -233,10 +235,13 @@ namespace Nfe
                 }
 
                 // The main report and its first subreport are both fed the same invoice dataset.
-                // DocIdStatus is set after the data sources are bound.
+                // DocIdStatus is set after the data sources are bound. The report that the viewer
+                // showed before is closed once the new one takes its place.
                 reportDocument.SetDataSource(ds);
 
+                ReportDocument anterior = crystalReportViewer1.ReportSource as ReportDocument;
                 crystalReportViewer1.ReportSource = reportDocument;
+                if (anterior != null) anterior.Close();
 
                 reportDocument.Subreports[0].SetDataSource(ds);
                 reportDocument.SetParameterValue("DocIdStatus", statusDanfe);
@@ -260,7 +265,7 @@ namespace Nfe
             FileStream fs;
             if (File.Exists(caminhoImagem))
             {
-                fs = new FileStream(caminhoImagem, FileMode.Open);
+                fs = new FileStream(caminhoImagem, FileMode.Open, FileAccess.Read);
             }
             else
             {

@@ -58,6 +58,15 @@ namespace Nfe.Tests
         }
 
         [Fact]
+        public void AnIssqnTotalWithoutPisOrCofinsStillGetsThoseFields()
+        {
+            FormDANFE form = new FormDANFE();
+            form.openDanfe(Sample("</ICMSTot>", "</ICMSTot><ISSQNtot><vServ>40.00</vServ></ISSQNtot>"), "", 0);
+
+            Assert.Matches(@"\[ISSQNtot\]\nvServ: 40.00 .*vPIS: .*vCOFINS: ", string.Join("\n", Report(form).Draw().OfType<string>()));
+        }
+
+        [Fact]
         public void WithoutLogoOrProtocolThePhotoIsSuppressedAndNoBarcodeIsDrawn()
         {
             string xml = File.ReadAllText("nfe.xml");
@@ -151,6 +160,11 @@ namespace Nfe.Tests
 
             Assert.Equal(File.ReadAllBytes(logo), form.carregaImagem(logo));
             Assert.Null(form.carregaImagem(logo + ".missing"));
+            File.SetAttributes(logo, FileAttributes.ReadOnly);
+            using (new FileStream(logo, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                Assert.Equal(File.ReadAllBytes(logo), form.carregaImagem(logo));
+            }
         }
 
         private static CrystalReportViewer Viewer(FormDANFE form)

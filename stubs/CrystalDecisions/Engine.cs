@@ -44,6 +44,15 @@ namespace CrystalDecisions.CrystalReports.Engine
         }
 
         /// <summary>
+        /// Releases the report: its tables and its subreports' tables are bound to nothing.
+        /// </summary>
+        public void Close()
+        {
+            foreach (Table table in Database.Tables) table.Data = null;
+            foreach (ReportDocument subreport in Subreports) subreport.Close();
+        }
+
+        /// <summary>
         /// Reads a definition: "table NAME", "picture NAME TABLE", "parameter NAME" and
         /// "subreport NAME", after which the entries belong to that subreport.
         /// </summary>
@@ -175,7 +184,7 @@ namespace CrystalDecisions.CrystalReports.Engine
 
         internal string Name { get; }
 
-        internal DataTable Data { get; private set; }
+        internal DataTable Data { get; set; }
 
         /// <summary>
         /// Binds the DataSet's table of the same name.
