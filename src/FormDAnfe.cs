@@ -260,12 +260,10 @@ namespace Nfe
         /// </summary>
         public byte[] carregaImagem(string imagem)
         {
-            string caminhoImagem = imagem;
-
             FileStream fs;
-            if (File.Exists(caminhoImagem))
+            if (File.Exists(imagem))
             {
-                fs = new FileStream(caminhoImagem, FileMode.Open, FileAccess.Read);
+                fs = new FileStream(imagem, FileMode.Open, FileAccess.Read);
             }
             else
             {
@@ -278,14 +276,12 @@ namespace Nfe
             if (fs != null)
             {
                 b = new BinaryReader(fs);
-                foto = new byte[fs.Length + 1];
                 foto = b.ReadBytes(Convert.ToInt32(fs.Length));
                 b.Close();
                 fs.Close();
             }
             else
             {
-                b = null;
                 foto = null;
             }
 
