@@ -229,9 +229,7 @@ namespace Nfe
                     // object is hidden.
                     reportDocument.Database.Tables["Image"].SetDataSource(ds_logo);
 
-                    ReportObject reportObject1;
-                    reportObject1 = reportDocument.ReportDefinition.ReportObjects["Photo1"];
-                    reportObject1.ObjectFormat.EnableSuppress = true;
+                    reportDocument.ReportDefinition.ReportObjects["Photo1"].ObjectFormat.EnableSuppress = true;
                 }
 
                 // The main report and its first subreport are both fed the same invoice dataset.
@@ -384,11 +382,11 @@ namespace Nfe
 
                     // The taxes are read from the element immediately after prod, so imposto must
                     // follow prod directly within the same item.
-                    if (node.NextSibling.Name.ToString() == "imposto")
+                    if (node.NextSibling.Name == "imposto")
                     {
                         for (int i = 0; i < node.NextSibling.ChildNodes.Count; i++)
                         {
-                            string xName = node.NextSibling.ChildNodes.Item(i).Name.ToString();
+                            string xName = node.NextSibling.ChildNodes.Item(i).Name;
 
                             switch (xName)
                             {
@@ -400,7 +398,7 @@ namespace Nfe
                                     {
                                         for (int c = 0; c < node.NextSibling.ChildNodes.Item(i).ChildNodes.Item(j).ChildNodes.Count; c++)
                                         {
-                                            xName = node.NextSibling.ChildNodes.Item(i).ChildNodes.Item(j).ChildNodes.Item(c).Name.ToString();
+                                            xName = node.NextSibling.ChildNodes.Item(i).ChildNodes.Item(j).ChildNodes.Item(c).Name;
 
                                             switch (xName)
                                             {
@@ -446,7 +444,7 @@ namespace Nfe
                                     {
                                         for (int c = 0; c < node.NextSibling.ChildNodes.Item(i).ChildNodes.Item(j).ChildNodes.Count; c++)
                                         {
-                                            xName = node.NextSibling.ChildNodes.Item(i).ChildNodes.Item(j).ChildNodes.Item(c).Name.ToString();
+                                            xName = node.NextSibling.ChildNodes.Item(i).ChildNodes.Item(j).ChildNodes.Item(c).Name;
 
                                             switch (xName)
                                             {
