@@ -20,21 +20,21 @@ namespace BarcodeLib
         /// Encodes the text as Code 128 set C, which packs two digits into each symbol: a text
         /// that is not all digits throws.
         /// </summary>
-        public Image Encode(TYPE iType, string StringToEncode)
+        public Image Encode(TYPE type, string text)
         {
             BarcodeWriter writer = new BarcodeWriter
             {
                 Format = BarcodeFormat.CODE_128,
                 Options = new Code128EncodingOptions { Width = 600, Height = 60, PureBarcode = true, ForceCodeset = Code128EncodingOptions.Codesets.C }
             };
-            encodedImage = writer.Write(StringToEncode);
+            encodedImage = writer.Write(text);
             return encodedImage;
         }
 
         /// <summary>
         /// The last encoded picture, as a PNG file's bytes.
         /// </summary>
-        public byte[] GetImageData(SaveTypes savetype)
+        public byte[] GetImageData(SaveTypes saveType)
         {
             using (MemoryStream stream = new MemoryStream())
             {
